@@ -285,6 +285,7 @@ namespace ObleRen
         void Addin_OnConnection(object Application, NetOffice.Tools.ext_ConnectMode ConnectMode, object AddInInst, ref Array custom)
         {
             IsConnect = true;
+            this.Application.OnDispose += Cancel_OnDispose;
 
             if (Culture != null)
             {

@@ -22,8 +22,11 @@ namespace FingertipDataAddin.WebClient
     public class RemoteInvoker
     {
         public static string encode = "UTF-8";
+        // A [ThreadStatic] initialiser runs on one thread only, so the flag is kept inverted and
+        // every thread starts with the log-in check on.
         [ThreadStatic]
-        internal static bool IsCheckLogin = true;
+        private static bool skipCheckLogin;
+        internal static bool IsCheckLogin { get { return !skipCheckLogin; } set { skipCheckLogin = !value; } }
 
         //HttpWebRequest的超时时间默认为3分钟
         private static int timeOut = 180000;
@@ -541,6 +544,23 @@ namespace FingertipDataAddin.WebClient
 
         internal static bool IsSafe(char c)
         {
+            // Letters, digits and the unreserved marks stay as they are, as System.Web's
+            // UrlEncode keeps them.
+            if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9'))
+            {
+                return true;
+            }
+            switch (c)
+            {
+                case '-':
+                case '_':
+                case '.':
+                case '!':
+                case '*':
+                case '(':
+                case ')':
+                    return true;
+            }
             return false;
         }
 

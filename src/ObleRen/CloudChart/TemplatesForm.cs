@@ -1,12 +1,7 @@
 using Newtonsoft.Json;
 using ObleRen.CloudTemplates;
-using ObleRen.Gadgets;
-using ObleRen.GadgetsSetting.Dialog;
-using ObleRen.GadgetsSetting.Dialog.DashBoardIndicatorBoard;
-using ObleRen.Properties;
 using ObleRen.Resource;
 using ObleRen.Util;
-using ObleRen.Util.ExcelChart;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
