@@ -638,7 +638,8 @@ namespace FingertipDataAddin.WebClient
             }
             finally
             {
-                response.Close();
+                // response is still null when GetResponse threw; that exception reaches the caller.
+                if (response != null) response.Close();
             }
         }
 

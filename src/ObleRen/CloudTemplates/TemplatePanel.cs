@@ -79,32 +79,27 @@ namespace ObleRen.CloudTemplates
         public void InitEditMenu(CatalogService catalogService)
         {
             var menu = new ContextMenuStrip();
-            menu.Items.Add(new ToolStripMenuItem() { Name = "edit", Text = "编辑" });
-            menu.Items.Add(new ToolStripMenuItem() { Name = "delete", Text = "删除" });
-            menu.ItemClicked += (s, e) =>
-            {
-                // 先关闭菜单，再弹出对话框。
-                menu.Close();
-                try
-                {
-                    switch (e.ClickedItem.Name)
-                    {
-                        case "edit":
-                            EditTemplate(catalogService);
-                            break;
-                        case "delete":
-                            DeleteTemplate(catalogService);
-                            break;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(ex.Message, FingertipResource.System_Tip);
-                }
-            };
+            var edit = new ToolStripMenuItem() { Name = "edit", Text = "编辑" };
+            var delete = new ToolStripMenuItem() { Name = "delete", Text = "删除" };
+            edit.Click += (s, e) => RunMenuAction(() => EditTemplate(catalogService));
+            delete.Click += (s, e) => RunMenuAction(() => DeleteTemplate(catalogService));
+            menu.Items.Add(edit);
+            menu.Items.Add(delete);
             ContextMenuStrip = menu;
             label.ContextMenuStrip = menu;
             picture.ContextMenuStrip = menu;
+        }
+
+        private static void RunMenuAction(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, FingertipResource.System_Tip);
+            }
         }
 
         private void EditTemplate(CatalogService catalogService)
