@@ -45,7 +45,7 @@ namespace FingertipDataAddin.Tests
             Addin.OnRibbonLoaded(Ribbon);
         }
 
-        private static StandInServer StartServer()
+        public static StandInServer StartServer()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -58,14 +58,14 @@ namespace FingertipDataAddin.Tests
         }
 
         /// <summary>Logs in through the log-in form, as the ribbon button does.</summary>
-        public void Login(string user, string password)
+        public void Login(string user, string password, StandInServer server = null)
         {
             if (Addin.WebConnect.hasLogging)
                 Addin.doLogout();
             Dialogs.Run(() => Addin.OnAction(new Control("FingertipDataAddIn.loginlogoutBtn")),
                 Dialogs.On<ObleRen.Login.LoginForm>(f =>
                 {
-                    f.ServerUrl = Server.Url;
+                    f.ServerUrl = (server ?? Server).Url;
                     f.UserName = user;
                     f.Password = password;
                     f.DoLogin();

@@ -8,9 +8,13 @@ namespace ObleRen.Util
     /// </summary>
     public class FingertipDataFormBase : Form
     {
+        // One font for every dialog. The add-in does not dispose its dialogs; under Mono a
+        // message box they own may be finalized after their font and then lay them out again.
+        private static readonly Font DialogFont = new Font("微软雅黑", 9F);
+
         public FingertipDataFormBase()
         {
-            Font = new Font("微软雅黑", 9F);
+            Font = DialogFont;
             Icon = Resource.FingertipResource.logo_icon;
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false;
