@@ -78,6 +78,14 @@ namespace ExcelHost
             FlowLayoutPanel ribbon = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
             Controls.Add(ribbon);
             Controls.Add(status);
+            // What a person does in Excel itself: type into A1 of the active sheet, insert a chart.
+            TextBox cell = new TextBox { Width = 140 };
+            Button write = new Button { Text = "写入 A1", AutoSize = true };
+            write.Click += (s, a) => ((Excel.Worksheet)excel.ActiveWorkbook.ActiveSheet).Cells[1, 1].Value = cell.Text;
+            Button chart = new Button { Text = "插入图表", AutoSize = true };
+            chart.Click += (s, a) => ((Excel.Worksheet)excel.ActiveWorkbook.ActiveSheet).Shapes.AddChart();
+            ribbon.Controls.AddRange(new Control[] { new Label { Text = "Excel", AutoSize = true, Font = new Font(Font, FontStyle.Bold) }, cell, write, chart });
+            ribbon.SetFlowBreak(chart, true);
             RefreshTitle();
             if (string.IsNullOrEmpty(customUI))
             {
