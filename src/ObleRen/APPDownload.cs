@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace ObleRen
 {
     /// <summary>
-    /// 移动端下载：显示下载二维码。
+    /// 移动端下载：显示下载二维码。交流群对话框用同样的布局显示群二维码。
     /// </summary>
     public class APPDownload : FingertipDataFormBase
     {
@@ -15,8 +15,16 @@ namespace ObleRen
         private Button buttonOK;
 
         public APPDownload()
+            : this(FingertipResource.appqrcode, "扫码下载移动端", "移动端下载")
+        {
+        }
+
+        protected APPDownload(Image image, string tip, string title)
         {
             InitializeComponent();
+            pictureBoxQRCode.Image = image;
+            labelTip.Text = tip;
+            Text = title;
         }
 
         private void InitializeComponent()
@@ -28,7 +36,6 @@ namespace ObleRen
             // 
             // pictureBoxQRCode
             // 
-            pictureBoxQRCode.Image = FingertipResource.appqrcode;
             pictureBoxQRCode.Location = new Point(20, 15);
             pictureBoxQRCode.Name = "pictureBoxQRCode";
             pictureBoxQRCode.Size = new Size(240, 240);
@@ -39,7 +46,6 @@ namespace ObleRen
             labelTip.Location = new Point(20, 262);
             labelTip.Name = "labelTip";
             labelTip.Size = new Size(240, 25);
-            labelTip.Text = "扫码下载移动端";
             labelTip.TextAlign = ContentAlignment.MiddleCenter;
             // 
             // buttonOK
@@ -60,7 +66,6 @@ namespace ObleRen
             Controls.Add(labelTip);
             Controls.Add(buttonOK);
             Name = "APPDownload";
-            Text = "移动端下载";
             ResumeLayout(false);
         }
     }

@@ -72,9 +72,9 @@ namespace ObleRen
         }
 
         /// <summary>
-        /// 显示提示；测试可以在子类中改写它来记下提示而不弹出消息框。
+        /// 显示提示。
         /// </summary>
-        protected virtual void ShowMessage(string text)
+        private void ShowMessage(string text)
         {
             MessageBox.Show(this, text, FingertipResource.System_Tip);
         }

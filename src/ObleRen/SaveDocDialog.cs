@@ -178,9 +178,9 @@ namespace ObleRen
         }
 
         /// <summary>
-        /// 显示提示；测试可以在子类中改写它来记下提示并给出回答，而不弹出消息框。
+        /// 显示提示，返回用户的回答。
         /// </summary>
-        protected virtual DialogResult ShowMessage(string text, MessageBoxButtons buttons)
+        private DialogResult ShowMessage(string text, MessageBoxButtons buttons)
         {
             return MessageBox.Show(this, text, FingertipResource.System_Tip, buttons,
                 buttons == MessageBoxButtons.YesNo ? MessageBoxIcon.Question : MessageBoxIcon.Warning);

@@ -112,9 +112,9 @@ namespace ObleRen.Login
         }
 
         /// <summary>
-        /// 显示提示；测试可以在子类中改写它来记下提示而不弹出消息框。
+        /// 显示提示。
         /// </summary>
-        protected virtual void ShowMessage(string text)
+        private void ShowMessage(string text)
         {
             MessageBox.Show(this, text, FingertipResource.System_Tip, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

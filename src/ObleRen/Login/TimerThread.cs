@@ -13,9 +13,9 @@ namespace ObleRen.Login
         private static Timer timer;
 
         /// <summary>
-        /// 调用间隔（毫秒），默认 5 分钟；只影响之后启动的计时器。
+        /// 调用间隔（毫秒）：5 分钟。
         /// </summary>
-        public static int Interval = 5 * 60 * 1000;
+        private const int Interval = 5 * 60 * 1000;
 
         public static bool IsRunning
         {
