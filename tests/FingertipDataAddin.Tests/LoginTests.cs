@@ -42,6 +42,16 @@ namespace FingertipDataAddin.Tests
                 // A session lost on the server is restored on the next call.
                 TestEnv.Server.ExpireSessions();
                 Assert.NotNull(env.Addin.CatalogService.getCatalogElementById("HOME_demo"));
+                // Without saved credentials the add-in asks the user again.
+                env.Addin.WebConnect.logout();
+                Dialogs.Run(() => env.Addin.WebConnect.CheckLogin(), Dialogs.On<ObleRen.Login.LoginForm>(f =>
+                {
+                    f.ServerUrl = TestEnv.Server.Url;
+                    f.UserName = "demo";
+                    f.Password = "demo123";
+                    f.DoLogin();
+                }));
+                Assert.NotNull(env.Addin.CatalogService.getCatalogElementById("HOME_demo"));
 
                 env.Addin.OnAction(button);
                 Assert.False(env.Addin.WebConnect.hasLogging);

@@ -86,6 +86,10 @@ namespace FingertipDataAddin.Tests
                 env.Addin.FreeCOMProxy();
                 Assert.True(NetOffice.Factory.ProxyCount < before);
                 Assert.StartsWith("After:" + NetOffice.Factory.ProxyCount + ",TotalFree:", env.App.Caption);
+
+                // The Excel the add-in is connected to is not disposed under it.
+                env.App.Dispose();
+                Assert.False(env.App.IsDisposed);
             }
         }
 
