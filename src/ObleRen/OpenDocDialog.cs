@@ -29,11 +29,6 @@ namespace ObleRen
             InitializeComponent();
         }
 
-        public TreeView Tree
-        {
-            get { return treeView; }
-        }
-
         /// <summary>
         /// 重新从服务器读取目录树；每次显示对话框时调用。
         /// </summary>

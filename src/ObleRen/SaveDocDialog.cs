@@ -49,21 +49,9 @@ namespace ObleRen
             set { textBoxName.Text = value; }
         }
 
-        public string ResName
-        {
-            get { return textBoxName.Text; }
-            set { textBoxName.Text = value; }
-        }
-
         public string ResDesc
         {
-            get { return textBoxDesc.Text; }
             set { textBoxDesc.Text = value; }
-        }
-
-        public TreeView Tree
-        {
-            get { return treeView; }
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace NetOffice.ExcelApi
     internal class ChartData
     {
         internal SheetData Sheet;
-        internal string Name, TemplateFile;
+        internal string Name;
         internal byte[] TemplateBytes;
         internal int Cleared;
     }
@@ -76,14 +76,12 @@ namespace NetOffice.ExcelApi
         public string Name => d.Name;
         /// <summary>The bytes and the file of the chart template last applied (null when none).</summary>
         public byte[] TemplateBytes => d.TemplateBytes;
-        public string TemplateFile => d.TemplateFile;
         /// <summary>How many times ClearToMatchColorStyle ran on this chart.</summary>
         public int ClearToMatchColorStyleCount => d.Cleared;
 
         public void ApplyChartTemplate(string Filename)
         {
             d.TemplateBytes = File.ReadAllBytes(Package.Norm(Filename));
-            d.TemplateFile = Filename;
             d.Sheet.Book.Saved = false;
         }
 

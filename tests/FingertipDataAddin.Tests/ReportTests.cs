@@ -41,7 +41,7 @@ namespace FingertipDataAddin.Tests
                 env.Login("demo", "demo123");
                 string name = Unique("销售");
                 ((Excel.Worksheet)env.Addin.ActiveWorkbook.ActiveSheet).Cells[1, 1].Value = "first";
-                string id = Publish(env, f => { f.SelectFolder("HOME_demo"); f.ResName = name; f.ResDesc = "月报"; });
+                string id = Publish(env, f => { f.SelectFolder("HOME_demo"); f.FileName = name; f.ResDesc = "月报"; });
 
                 Excel.Workbook wb = env.Addin.ActiveWorkbook;
                 Assert.Equal(env.Addin.GetExcelPath(name + ".xlsx").Replace('\\', '/'), wb.FullName);
@@ -83,7 +83,7 @@ namespace FingertipDataAddin.Tests
             {
                 env.Login("demo", "demo123");
                 string name = Unique("周报");
-                string id = Publish(env, f => { f.SelectFolder("HOME_demo"); f.ResName = name; });
+                string id = Publish(env, f => { f.SelectFolder("HOME_demo"); f.FileName = name; });
                 byte[] first = File.ReadAllBytes(env.Addin.ActiveWorkbook.FullName);
 
                 env.App.Workbooks.Add();
@@ -121,7 +121,7 @@ namespace FingertipDataAddin.Tests
             {
                 env.Login("demo", "demo123");
                 env.App.Workbooks.Open(file);
-                string id = Publish(env, f => { f.SelectFolder("HOME_demo"); f.ResName = Unique("函数"); });
+                string id = Publish(env, f => { f.SelectFolder("HOME_demo"); f.FileName = Unique("函数"); });
 
                 Func<byte[], string> sheet = bytes =>
                 {

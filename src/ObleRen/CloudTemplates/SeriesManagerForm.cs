@@ -22,11 +22,6 @@ namespace ObleRen.CloudTemplates
         private Button buttonCancel;
 
         public string SeriesName { get { return textBoxName.Text; } set { textBoxName.Text = value; } }
-        /// <summary>
-        /// 新建时为服务器返回的新 id，重命名时为原 id。
-        /// </summary>
-        public string SavedId { get; private set; }
-
         public SeriesManagerForm(CatalogService catalogService, string id, string parentId, string name, TemplatesForm.TemplateType type)
         {
             InitializeComponent();
@@ -53,7 +48,7 @@ namespace ObleRen.CloudTemplates
             {
                 if (id == null)
                 {
-                    SavedId = catalogService.createCatalogElement(parentId, new ICatalogElement() { name = name, alias = name, type = "DIRECTORY" });
+                    catalogService.createCatalogElement(parentId, new ICatalogElement() { name = name, alias = name, type = "DIRECTORY" });
                 }
                 else
                 {
@@ -62,7 +57,6 @@ namespace ObleRen.CloudTemplates
                     element.name = name;
                     element.alias = name;
                     catalogService.updateCatalogElement(element);
-                    SavedId = id;
                 }
             }
             catch (Exception ex)

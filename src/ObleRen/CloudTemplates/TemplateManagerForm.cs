@@ -34,11 +34,6 @@ namespace ObleRen.CloudTemplates
         public string Author { get { return textBoxAuthor.Text; } set { textBoxAuthor.Text = value; } }
         public string Scenes { get { return textBoxScenes.Text; } set { textBoxScenes.Text = value; } }
         public string Desc { get { return textBoxDesc.Text; } set { textBoxDesc.Text = value; } }
-        public Image Thumb { get { return pictureBoxThumb.Image; } }
-        /// <summary>
-        /// 保存成功后服务器返回的模板 id。
-        /// </summary>
-        public string SavedId { get; private set; }
 
         public TemplateManagerForm(ICatalogElement element, bool isNew, CatalogService catalogService, string parentId)
         {
@@ -119,7 +114,7 @@ namespace ObleRen.CloudTemplates
                     template.thumb = Convert.ToBase64String(thumb);
                     pictureBoxThumb.Image = Image.FromStream(new MemoryStream(thumb));
                 }
-                SavedId = new FingertipDataReportService(FingertipDataAddin.ThisAddin.WebConnect).saveFingertipDataTemplate(parentId, template);
+                new FingertipDataReportService(FingertipDataAddin.ThisAddin.WebConnect).saveFingertipDataTemplate(parentId, template);
             }
             catch (Exception ex)
             {

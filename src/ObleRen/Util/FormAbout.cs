@@ -16,11 +16,6 @@ namespace ObleRen.Util
         private Label labelVersion;
         private Button buttonOK;
 
-        /// <summary>
-        /// 显示的版本号（程序集版本）。
-        /// </summary>
-        public string VersionText { get { return labelVersion.Text; } }
-
         public FormAbout()
         {
             InitializeComponent();
