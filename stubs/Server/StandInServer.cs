@@ -240,8 +240,7 @@ namespace Server
                 int headerEnd = IndexOf(body, new byte[] { 13, 10, 13, 10 }, start);
                 if (headerEnd < 0 || headerEnd > end) break;
                 int contentStart = headerEnd + 4, contentEnd = end;
-                // The CRLF before a boundary belongs to the boundary (postMultipartData leaves it
-                // out when no text part follows the file).
+                // The CRLF before a boundary belongs to the boundary.
                 if (contentEnd - 2 >= contentStart && body[contentEnd - 2] == 13 && body[contentEnd - 1] == 10) contentEnd -= 2;
                 string headers = Encoding.UTF8.GetString(body, start, headerEnd - start);
                 string name = HeaderParam(headers, "name"), fileName = HeaderParam(headers, "filename");

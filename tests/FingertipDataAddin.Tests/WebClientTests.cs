@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using FingertipDataAddin.WebClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,6 +37,17 @@ namespace FingertipDataAddin.Tests
             // The server forgets every session; the next call logs in again and is retried once.
             TestEnv.Server.ExpireSessions();
             Assert.Equal("HOME_demo", new CatalogService(conn).getCatalogElementById("HOME_demo").id);
+            // The same on a thread of its own, as the log-in check is kept per thread.
+            TestEnv.Server.ExpireSessions();
+            object restored = null;
+            Thread other = new Thread(() =>
+            {
+                try { restored = new CatalogService(conn).getCatalogElementById("HOME_demo").id; }
+                catch (Exception e) { restored = e; }
+            });
+            other.Start();
+            other.Join();
+            Assert.Equal("HOME_demo", restored);
 
             // Without saved credentials the session cannot be restored.
             conn.logout();
@@ -64,6 +76,13 @@ namespace FingertipDataAddin.Tests
             string mail = Directory.GetDirectories(Path.Combine(TestEnv.Server.DataDir, "mail")).First(d => File.Exists(Path.Combine(d, "data.bin")));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(mail, "data.bin")));
             Assert.Contains("subject: 数据", File.ReadAllText(Path.Combine(mail, "mail.txt")));
+
+            // A file with no text part after it still ends before the closing boundary.
+            byte[] lines = Encoding.ASCII.GetBytes("a\r\nb\r\n");
+            RemoteInvoker.postMultipartData(conn.CookieContainer, TestEnv.Server.Url + "/vision/sendMail", "file", "lines.txt",
+                new MemoryStream(lines), new System.Collections.Specialized.NameValueCollection());
+            mail = Directory.GetDirectories(Path.Combine(TestEnv.Server.DataDir, "mail")).First(d => File.Exists(Path.Combine(d, "lines.txt")));
+            Assert.Equal(lines, File.ReadAllBytes(Path.Combine(mail, "lines.txt")));
         }
 
         [Fact]

@@ -28,8 +28,8 @@ namespace FingertipDataAddin.WebClient
         private static bool skipCheckLogin;
         internal static bool IsCheckLogin { get { return !skipCheckLogin; } set { skipCheckLogin = !value; } }
 
-        //HttpWebRequest的超时时间默认为3分钟
-        private static int timeOut = 180000;
+        //HttpWebRequest的超时时间默认为3分钟（单位秒，与读写超时相同）
+        private static int timeOut = 180;
 
         //HttpWebRequest的读写超时时间默认为0，即不设置读写超时时间
         private static int readWriteTimeout = 0;
@@ -711,6 +711,9 @@ namespace FingertipDataAddin.WebClient
                 byte[] formitembytesSer = encode.GetBytes(formDataSer);
                 memStream.Write(formitembytesSer, 0, formitembytesSer.Length);
             }
+            // With no text part, the CRLF still has to end the file bytes before the closing boundary.
+            if (nameValues.Count == 0)
+                memStream.Write(Encoding.ASCII.GetBytes("\r\n"), 0, 2);
             memStream.Write(endBoundary, 0, endBoundary.Length);
 
             req.ContentLength = memStream.Length;
