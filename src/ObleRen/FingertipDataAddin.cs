@@ -118,8 +118,9 @@ namespace ObleRen
             {
                 double d = 12;
                 // TryParse sets d to 0 on failure, so the initial 12 is lost and an unparsable
-                // version counts as older. "15.0" gives 15, which is 2013 or later.
-                double.TryParse(Application.Version, out d);
+                // version counts as older. "15.0" gives 15, which is 2013 or later, whatever the
+                // user's culture.
+                double.TryParse(Application.Version, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
                 return d >= 15;
             }
         }
@@ -130,7 +131,7 @@ namespace ObleRen
             {
                 double d = 12;
                 // Same parsing as above. Version 14 and higher counts as Excel 2010 or later.
-                double.TryParse(Application.Version, out d);
+                double.TryParse(Application.Version, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
                 return d >= 14;
             }
         }
@@ -332,9 +333,14 @@ namespace ObleRen
                     AutoUpdater.Start(strUpdatePath, checkNewVersion);
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
-                //读取配置文件出错
+                //读取配置文件出错：手动检查时提示，并撤销已订阅的结果处理
+                if (checkNewVersion)
+                {
+                    AutoUpdater.CheckForUpdateEvent -= AutoUpdater_CheckForUpdateEvent;
+                    MessageBox.Show(Resource.FingertipResource.ExcelAddin_AutoUpdater_Error + e.Message, Resource.FingertipResource.System_Tip);
+                }
             }
         }
 
@@ -393,8 +399,7 @@ namespace ObleRen
         {
             try
             {
-                // Ids must match the ribbon XML. Every exception from a handler is swallowed here,
-                // so failures show nothing to the user.
+                // Ids must match the ribbon XML. An exception from a handler is shown to the user.
                 switch (control.Id)
                 {
                     case "FingertipDataAddIn.open":
@@ -456,6 +461,7 @@ namespace ObleRen
             }
             catch(Exception ex)
             {
+                MessageBox.Show(ex.Message, Resource.FingertipResource.System_Tip);
             }
         }
 
@@ -543,13 +549,15 @@ namespace ObleRen
             {
                 // Path.Combine returns the rooted temp name unchanged, so the template file is
                 // written in the temp folder.
-                string file = GetExcelPath(Path.GetTempFileName() + ".crtx");
+                string tempFile = Path.GetTempFileName();
+                string file = GetExcelPath(tempFile + ".crtx");
                 File.WriteAllBytes(file, buffer);
                 NetOffice.ExcelApi.Worksheet sheet = ActiveWorkbook.ActiveSheet as NetOffice.ExcelApi.Worksheet;
                 // AddChart2 only exists from Excel 2013 (version 15) on.
                 NetOffice.ExcelApi.Shape shape = IsExcel2013OrLater ? sheet.Shapes.AddChart2() : sheet.Shapes.AddChart();
                 shape.Chart.ApplyChartTemplate(file);
                 FileUitl.SafeDelete(file);
+                FileUitl.SafeDelete(tempFile);
             }
             else
             {
@@ -561,13 +569,21 @@ namespace ObleRen
                     //which means zip
                     fileFormat = ".xltx";
                 }
-                string shortFile = Path.GetTempFileName() + fileFormat;
+                string tempFile = Path.GetTempFileName();
+                string shortFile = tempFile + fileFormat;
                 string file = GetExcelPath(shortFile);
                 File.WriteAllBytes(file, buffer);
                 Application.EnableEvents = false;
-                Application.Workbooks.Add(file);
-                Application.EnableEvents = true;
+                try
+                {
+                    Application.Workbooks.Add(file);
+                }
+                finally
+                {
+                    Application.EnableEvents = true;
+                }
                 FileUitl.SafeDelete(file);
+                FileUitl.SafeDelete(tempFile);
             }
         }
 
@@ -1487,7 +1503,10 @@ namespace ObleRen
                 FileUitl.SafeDelete(file);
                 wb.SaveAs(file);
             }
-            Application.EnableEvents = true;
+            finally
+            {
+                Application.EnableEvents = true;
+            }
             SetReportId(ActiveWorkbook, reportId);
             if (this.IsExcel2013OrLater)
             {
@@ -1621,15 +1640,17 @@ namespace ObleRen
             object image = null;
             try
             {
-                image = NetOffice.Invoker.SingleMethodReturn(Application.CommandBars, "GetImageMso", new object[] { id, 16, 16 });
+                image = NetOffice.Invoker.SingleMethodReturn(Application.CommandBars, "GetImageMso", new object[] { id, size.Width, size.Height });
             }
             catch { }
             if (image != null)
             {
                 Bitmap bmp = OleCreateConverter.PictureDispToImage(image as stdole.IPictureDisp);
-                Graphics g = new Form().CreateGraphics();
+                Form dpiForm = new Form();
+                Graphics g = dpiForm.CreateGraphics();
                 float x = g.DpiX, y = g.DpiY;
                 g.Dispose();
+                dpiForm.Dispose();
                 // Icons are scaled from 96 DPI. At 144 DPI a 16×16 image becomes 24×24.
                 if (x != 96 || y != 96)
                 {

@@ -73,6 +73,15 @@ namespace FingertipDataAddin.Tests
                 Assert.NotEqual(before, after);
                 Assert.Equal(File.ReadAllBytes(wb.FullName), after);
                 Assert.Single(env.Addin.CatalogService.getChildElements("HOME_demo"), e => e.name == name);
+
+                // A report deleted after the dialog listed it: the server's error is shown.
+                Dialogs.Run(() => env.Addin.OnAction(Open), Dialogs.On<OpenDocDialog>(f =>
+                {
+                    Assert.True(f.SelectReport(id));
+                    env.Addin.CatalogService.deleteCatalogElement(id);
+                    f.OnOpen();
+                }));
+                Assert.Contains(id, Assert.Single(Dialogs.Messages));
             }
         }
 
