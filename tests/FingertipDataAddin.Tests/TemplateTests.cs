@@ -80,6 +80,8 @@ namespace FingertipDataAddin.Tests
                         TemplatePanel panel = Templates(form).Single();
                         Assert.NotNull(panel.picture.Image);
                         form.ReportTemplate_Select(panel, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                        // As when the favourites failed to load at start-up.
+                        typeof(TemplatesForm).GetProperty("favoriteIds", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, null);
                         Call(form, "ReportTemplate_Click", panel, new MouseEventArgs(MouseButtons.Left, 1, panel.Width - 5, 5, 0));
                         Label[] preview = form.Controls["preview"].Controls.OfType<Label>().OrderBy(l => l.Top).ToArray();
                         Assert.Equal(new[] { "名称：折线", "作者：admin", "简介：简介" }, preview.Select(l => l.Text));

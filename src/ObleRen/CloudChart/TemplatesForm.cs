@@ -127,6 +127,7 @@ namespace ObleRen.CloudChart
                     dialog.setTemplateType(templateType);
                     if (dialog.ShowDialog() == DialogResult.OK)
                         Type_Click(selectedPanel, null);
+                    dialog.Dispose();
                     break;
             }
             panelMainEditing = false;
@@ -163,6 +164,7 @@ namespace ObleRen.CloudChart
                     }
                     break;
             }
+            dialog?.Dispose();
             if (refresh)
                 InitPanelAllTypes();
         }
@@ -312,6 +314,7 @@ namespace ObleRen.CloudChart
             panelMain.Visible = false;
             panelMain.VerticalScroll.Value = 0;
             panelMain.Controls.Clear();
+            templates.ForEach(t => { t.picture.Image?.Dispose(); t.Dispose(); });
             templates.Clear();
             global::FingertipDataAddin.WebClient.ICatalogElement[] _favoriteElements = new global::FingertipDataAddin.WebClient.ICatalogElement[0];
             // If favourites fail to load, the list stays empty and favoriteIds keeps its previous
@@ -468,8 +471,9 @@ namespace ObleRen.CloudChart
 
                     buttonBack.Visible = true;
 
-                    // Text follows the local favoriteIds, not a fresh server query.
-                    buttonFavorite.Text = favoriteIds.Contains(SelectedTemplate.Id) ? "取消收藏" : "收藏";
+                    // Text follows the local favoriteIds, not a fresh server query; null when the
+                    // favourites never loaded.
+                    buttonFavorite.Text = favoriteIds != null && favoriteIds.Contains(SelectedTemplate.Id) ? "取消收藏" : "收藏";
                     buttonFavorite.Visible = true;
                 }
             }
@@ -492,8 +496,14 @@ namespace ObleRen.CloudChart
         }
         private void Back_Click(object sender, EventArgs e)
         {
-            // Finds the overlay by the name set when it was created.
+            // Finds the overlay by the name set when it was created, and frees it with its image.
+            Control preview = Controls["preview"];
             Controls.RemoveByKey("preview");
+            if (preview != null)
+            {
+                preview.Controls.OfType<PictureBox>().First().Image?.Dispose();
+                preview.Dispose();
+            }
             buttonBack.Visible = false;
             buttonFavorite.Visible = false;
             // A favourite toggled inside the favourites view rebuilds that view on return.

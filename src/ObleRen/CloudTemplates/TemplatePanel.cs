@@ -111,6 +111,7 @@ namespace ObleRen.CloudTemplates
             dialog.setTemplateType(ChartTemplate ? TemplatesForm.TemplateType.cloudChart : TemplatesForm.TemplateType.cloudReport);
             if (dialog.ShowDialog() == DialogResult.OK)
                 OnChanged();
+            dialog.Dispose();
         }
 
         private void DeleteTemplate(CatalogService catalogService)
