@@ -76,26 +76,26 @@ namespace FingertipDataAddin.WebClient
             if (length != receiveBytes.Length || length <= 24) return null;
             try
             {
-                LogMessage ms = new LogMessage();
-                ms.Length = length;
-                ms.Version = receiveBytes[index++];
-                ms.ThreadId = (receiveBytes[index++] << 24) + (receiveBytes[index++] << 16) + (receiveBytes[index++] << 8) + (receiveBytes[index++]);
+                LogMessage message = new LogMessage();
+                message.Length = length;
+                message.Version = receiveBytes[index++];
+                message.ThreadId = (receiveBytes[index++] << 24) + (receiveBytes[index++] << 16) + (receiveBytes[index++] << 8) + (receiveBytes[index++]);
                 // The cast keeps the sequence non-negative when its top bit is set.
-                ms.Seq = (UInt32)((receiveBytes[index++] << 24) + (receiveBytes[index++] << 16) + (receiveBytes[index++] << 8) + (receiveBytes[index++]));
-                ms.Count = (receiveBytes[index++] << 8) + (receiveBytes[index++]);
-                ms.PK = (receiveBytes[index++] << 8) + (receiveBytes[index++]);
-                ms.Time = new DateTime(receiveBytes[index++] * 256 + receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++] * 256 + receiveBytes[index++]);
+                message.Seq = (UInt32)((receiveBytes[index++] << 24) + (receiveBytes[index++] << 16) + (receiveBytes[index++] << 8) + (receiveBytes[index++]));
+                message.Count = (receiveBytes[index++] << 8) + (receiveBytes[index++]);
+                message.PK = (receiveBytes[index++] << 8) + (receiveBytes[index++]);
+                message.Time = new DateTime(receiveBytes[index++] * 256 + receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++], receiveBytes[index++] * 256 + receiveBytes[index++]);
                 // Everything after the header is payload. Pieces of one message are not joined
                 // here.
-                ms.Data = new byte[receiveBytes.Length - index];
+                message.Data = new byte[receiveBytes.Length - index];
                 int j = 0;
                 while (index < receiveBytes.Length)
                 {
-                    ms.Data[j] = receiveBytes[index];
+                    message.Data[j] = receiveBytes[index];
                     j++;
                     index++;
                 }
-                return ms;
+                return message;
             }
             catch (Exception)
             {
@@ -106,7 +106,7 @@ namespace FingertipDataAddin.WebClient
         {
 
             DateTime dt = DateTime.Now;
-            byte[] message_ = UTF8Encoding.UTF8.GetBytes(message);
+            byte[] messageBytes = UTF8Encoding.UTF8.GetBytes(message);
             // Each datagram is a 24-byte header followed by up to PackSize payload bytes. The
             // buffer is reused for every piece, and only the length and the piece index change
             // between sends.
@@ -117,8 +117,8 @@ namespace FingertipDataAddin.WebClient
             long seq = Interlocked.Increment(ref Seq);//保证消息内的Seq序号相同
             // Number of pieces, rounded up. A 5000-byte message gives 3 pieces of 2048, 2048 and
             // 904 bytes. An empty message gives 0, and nothing is sent.
-            int count = message_.Length / PackSize;
-            if (message_.Length % PackSize != 0) ++count;
+            int count = messageBytes.Length / PackSize;
+            if (messageBytes.Length % PackSize != 0) ++count;
             int index = 0;
             // Header layout, big-endian: 0-1 datagram length, 2 version, 3-6 managed thread id,
             // 7-10 sequence, 11-12 piece count, 13-14 piece index from 1, 15-16 year, then month,
@@ -126,21 +126,21 @@ namespace FingertipDataAddin.WebClient
             bytes[index++] = 0;//length
             bytes[index++] = 0;
             bytes[index++] = (byte)version;
-            int pid = Thread.CurrentThread.ManagedThreadId;
-            bytes[index++] = (byte)(pid >> 24);
-            bytes[index++] = (byte)((pid >> 16) & 0xFF);
-            bytes[index++] = (byte)((pid >> 8) & 0xFF);
-            bytes[index++] = (byte)(pid & 0xFF);
+            int threadId = Thread.CurrentThread.ManagedThreadId;
+            bytes[index++] = (byte)(threadId >> 24);
+            bytes[index++] = (byte)((threadId >> 16) & 0xFF);
+            bytes[index++] = (byte)((threadId >> 8) & 0xFF);
+            bytes[index++] = (byte)(threadId & 0xFF);
 
-            bytes[index++] = (byte)(seq >> 24);//4
+            bytes[index++] = (byte)(seq >> 24);
             bytes[index++] = (byte)((seq >> 16) & 0xFF);
             bytes[index++] = (byte)((seq >> 8) & 0xFF);
             bytes[index++] = (byte)(seq & 0xFF);
 
-            bytes[index++] = (byte)((count >> 8) & 0xFF);//6 2字节
+            bytes[index++] = (byte)((count >> 8) & 0xFF);
             bytes[index++] = (byte)(count & 0xFF);
 
-            bytes[index++] = 0x00;//8	2字节 index
+            bytes[index++] = 0x00;
             bytes[index++] = 0x00;
 
             bytes[index++] = (byte)(dt.Year >> 8);
@@ -153,28 +153,28 @@ namespace FingertipDataAddin.WebClient
             bytes[index++] = (byte)(dt.Millisecond >> 8);
             bytes[index++] = (byte)(dt.Millisecond & 0xFF);
 
-            int per = 0;
+            int sent = 0;
             int pack = 1;
 
-            while (per < message_.Length)
+            while (sent < messageBytes.Length)
             {
                 bytes[13] = (byte)((pack >> 8) & 0xFF);
                 bytes[14] = (byte)(pack & 0xFF);
 
                 index = 0;
-                while (index < PackSize && per < message_.Length)
+                while (index < PackSize && sent < messageBytes.Length)
                 {
-                    bytes[24 + index] = message_[per];
+                    bytes[24 + index] = messageBytes[sent];
                     ++index;
-                    ++per;
+                    ++sent;
                 }
                 // The last piece of the 5000-byte example is 24 + 904 = 928 bytes long. Length and
                 // count are 16-bit fields, so PackSize + 24 must stay within 65535, and a message
                 // of more than 65535 pieces does not fit the count.
-                int oLength = 24 + index;
-                bytes[0] = (byte)((oLength) >> 8);
-                bytes[1] = (byte)((oLength) & 0xFF);
-                UdpClient.Send(bytes, oLength,LocalPoint);
+                int packetLength = 24 + index;
+                bytes[0] = (byte)(packetLength >> 8);
+                bytes[1] = (byte)(packetLength & 0xFF);
+                UdpClient.Send(bytes, packetLength, LocalPoint);
                 ++pack;
             }
         }
@@ -351,9 +351,6 @@ namespace FingertipDataAddin.WebClient
             {
 
                 //add param key of 'className' and 'methodName'
-                byte[] paramData = System.Text.Encoding.GetEncoding(encode).GetBytes(paramInfo);
-                string paramData2 = System.Text.Encoding.Default.GetString(paramData);
-
                 String requestUrl = serviceUrl + "/vision/RMIServlet";
 
                 byte[] bytes = null;
@@ -442,12 +439,12 @@ namespace FingertipDataAddin.WebClient
                 // a RemoteInvokerException carrying the server's stack trace, detail and result.
                 if (jsonResult.Value<string>("retCode") == "0")
                 {
-                    JToken obj = jsonResult.GetValue("result");
+                    JToken result = jsonResult.GetValue("result");
                     // A missing result field gives default(T), such as null for object or 0 for
                     // int.
-                    if (obj == null)
+                    if (result == null)
                         return default(T);
-                    return jsonResult.GetValue("result").ToObject<T>();
+                    return result.ToObject<T>();
                 }
                 else
                 {
@@ -568,9 +565,9 @@ namespace FingertipDataAddin.WebClient
         {
             if (n <= 9)
             {
-                return (char)(n + (int)'0');
+                return (char)(n + '0');
             }
-            return (char)(n - 10 + (int)'a');
+            return (char)(n - 10 + 'a');
         }
 
         public static void HttpGet(CookieContainer cookieContainer, string requestUrl, string method, Stream stream = null)
@@ -728,8 +725,7 @@ namespace FingertipDataAddin.WebClient
             HttpWebResponse rsp = (HttpWebResponse)req.GetResponse();
             // Unlike InvokeMethod_, the reply here is decoded with the configured encoding and
             // returned as raw text.
-            Encoding trueEncode = System.Text.Encoding.GetEncoding(RemoteInvoker.encode);
-            using (StreamReader reader = new StreamReader(rsp.GetResponseStream(), trueEncode))
+            using (StreamReader reader = new StreamReader(rsp.GetResponseStream(), encode))
             {
                 strResult = reader.ReadToEnd();
             }
