@@ -54,7 +54,7 @@ namespace ObleRen.CloudChart
         private string nodeId { get; set; }
         private bool panelMainEditing { get; set; }
         private List<string> favoriteIds { get; set; }
-        private bool needRefressFavorite { get; set; }
+        private bool needRefreshFavorite { get; set; }
 
         public TemplatesForm(AddinWebConnect addinWebConnect, string id)
         {
@@ -175,30 +175,30 @@ namespace ObleRen.CloudChart
         private void InitPanelAllTypes()
         {
             int typeTop = 15;
-            var _favoriteIds = catalogService.getChildElements(nodeId);
+            var seriesElements = catalogService.getChildElements(nodeId);
             int scrollBarWidth = SystemInformation.VerticalScrollBarWidth;
             // Scroll bar width is reserved only for many rows. With the 382 px height, 6 series
             // give 40+60*5=340, so none is reserved; 7 give 400, so it is.
-            if (panelType.ClientRectangle.Height > 40 + 60 * (_favoriteIds.Length - 1))
+            if (panelType.ClientRectangle.Height > 40 + 60 * (seriesElements.Length - 1))
                 scrollBarWidth = 0;
             panelType.Controls.Clear();
             // Series and template editing menus are built only for the admin user.
             if (FingertipDataAddin.ThisAddin.UserName == "admin")
             {
-                panelType.ContextMenuStrip = new ContextMenuStrip() as ContextMenuStrip;
+                panelType.ContextMenuStrip = new ContextMenuStrip();
                 panelType.ContextMenuStrip.ItemClicked += ContextMenuStrip_ItemClicked;//添加事件
                 panelType.ContextMenuStrip.Items.Add(new ToolStripMenuItem() { Name = "add", Text = "添加系列" });
                 // Edit and delete are offered only when at least one series exists.
-                if (_favoriteIds.Length > 0)
+                if (seriesElements.Length > 0)
                 {
                     panelType.ContextMenuStrip.Items.Add(new ToolStripMenuItem() { Name = "edit", Text = "编辑系列" });
                     panelType.ContextMenuStrip.Items.Add(new ToolStripMenuItem() { Name = "delete", Text = "删除系列" });
                 }
 
                 //右键菜单
-                panelMain.ContextMenuStrip = new ContextMenuStrip() as ContextMenuStrip;
+                panelMain.ContextMenuStrip = new ContextMenuStrip();
                 panelMain.ContextMenuStrip.ItemClicked += ContextMenuStrip_ItemClicked_panelMain;//添加事件
-                NetOffice.ExcelApi.Chart chart = (FingertipDataAddin.ThisAddin.ActiveWorkbook as NetOffice.ExcelApi._Workbook).ActiveChart;
+                NetOffice.ExcelApi.Chart chart = FingertipDataAddin.ThisAddin.ActiveWorkbook.ActiveChart;
                 // Adding a chart template needs an active chart; report templates can always be
                 // added.
                 if (chart != null || templateType == TemplateType.cloudReport)
@@ -210,7 +210,7 @@ namespace ObleRen.CloudChart
             // The favourites row must stay first: Back_Click reselects it as
             // panelType.Controls[0].
             InitPanelType("favorite", "我的收藏", ref typeTop, scrollBarWidth);
-            foreach (var item in _favoriteIds)
+            foreach (var item in seriesElements)
             {
                 InitPanelType(item.id, item.alias ?? item.name, ref typeTop, scrollBarWidth);
             }
@@ -316,7 +316,7 @@ namespace ObleRen.CloudChart
             panelMain.Controls.Clear();
             templates.ForEach(t => { t.picture.Image?.Dispose(); t.Dispose(); });
             templates.Clear();
-            global::FingertipDataAddin.WebClient.ICatalogElement[] _favoriteElements = new global::FingertipDataAddin.WebClient.ICatalogElement[0];
+            global::FingertipDataAddin.WebClient.ICatalogElement[] elements = new global::FingertipDataAddin.WebClient.ICatalogElement[0];
             // If favourites fail to load, the list stays empty and favoriteIds keeps its previous
             // value.
             if (selectedPanel.Tag as string == "favorite")
@@ -324,20 +324,20 @@ namespace ObleRen.CloudChart
                 //我的收藏
                 try
                 {
-                    _favoriteElements = FingertipDataReportModuleService.getFavoriteICatalogElements(nodeId).ToArray();
+                    elements = FingertipDataReportModuleService.getFavoriteICatalogElements(nodeId).ToArray();
                     // favoriteIds is refreshed only when the favourites row is shown.
-                    favoriteIds = _favoriteElements.Select(a => a.id).ToList();
+                    favoriteIds = elements.Select(a => a.id).ToList();
                 }
                 catch { }
 
             }
             else
             {
-                _favoriteElements = catalogService.getChildElements(selectedPanel.Tag as string);
+                elements = catalogService.getChildElements(selectedPanel.Tag as string);
             }
-            foreach (var item in _favoriteElements)
+            foreach (var item in elements)
             {
-                var template = new TemplatePanel(item.id, selectedPanel.Tag as string, item.alias ?? item.name, null) { };
+                var template = new TemplatePanel(item.id, selectedPanel.Tag as string, item.alias ?? item.name, null);
                 InitTemplate(template);
                 // Edit menus are attached only for admin, and never in the favourites view.
                 if (FingertipDataAddin.ThisAddin.UserName == "admin" && selectedPanel.Tag as string != "favorite")
@@ -378,17 +378,17 @@ namespace ObleRen.CloudChart
             //鼠标移动
             if (sender is PictureBox)
                 sender = (sender as PictureBox).Parent;
-            var temp = sender as TemplatePanel;
-            temp.Cursor = Cursors.Default;
-            temp.picture.Cursor = Cursors.Default;
+            var template = sender as TemplatePanel;
+            template.Cursor = Cursors.Default;
+            template.picture.Cursor = Cursors.Default;
             // Hotspot is the top-right corner: for a 200 px wide panel, X > 166 and Y < 24.
-            if (e.X > temp.Width - 24 - 10 && e.Y < 24)
+            if (e.X > template.Width - 24 - 10 && e.Y < 24)
             {
-                temp.Cursor = Cursors.Hand;
-                temp.picture.Cursor = Cursors.Hand;
+                template.Cursor = Cursors.Hand;
+                template.picture.Cursor = Cursors.Hand;
             }
 
-            temp.Invalidate();
+            template.Invalidate();
         }
 
         /// <summary>
@@ -401,7 +401,7 @@ namespace ObleRen.CloudChart
             if (SelectedTemplate != null && (e as MouseEventArgs).Button == MouseButtons.Left)
             {
                 //预览
-                MouseEventArgs me = (MouseEventArgs)e as MouseEventArgs;
+                MouseEventArgs me = e as MouseEventArgs;
                 // For a 200 px wide template the preview opens at X > 166 and Y < 34.
                 if (me.X > SelectedTemplate.Width - 24 - 10 && me.Y < 34)
                 {
@@ -425,10 +425,9 @@ namespace ObleRen.CloudChart
                     picture.SetBounds(80, height, 495, panelMain.Height - 90);
                     picture.Anchor = AnchorStyles.Bottom | AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
 
-                    var temp = Convert.FromBase64String(template.thumb);
                     // Image.FromStream needs the stream to stay open for the image's lifetime, so
                     // it is not disposed here.
-                    var stream = new MemoryStream(temp);
+                    var stream = new MemoryStream(Convert.FromBase64String(template.thumb));
                     picture.Image = Image.FromStream(stream);
                     picture.BringToFront();
 
@@ -508,12 +507,12 @@ namespace ObleRen.CloudChart
             buttonFavorite.Visible = false;
             // A favourite toggled inside the favourites view rebuilds that view on return.
             // panelMainEditing bypasses the same-panel early return.
-            if (needRefressFavorite)
+            if (needRefreshFavorite)
             {
                 panelMainEditing = true;
                 Type_Click(panelType.Controls[0], null);
                 panelMainEditing = false;
-                needRefressFavorite = false;
+                needRefreshFavorite = false;
             }
         }
 
@@ -525,8 +524,8 @@ namespace ObleRen.CloudChart
         {
             int left = 26;
             int top = 10;
-            int width = 15;
-            int height = 15;
+            int horizontalGap = 15;
+            int verticalGap = 15;
             int x = left;
             // Child positions in a scrolled AutoScroll panel are relative to the visible area.
             int y = top - panelMain.VerticalScroll.Value;
@@ -536,12 +535,12 @@ namespace ObleRen.CloudChart
             {
                 if (x != left && panelMain.Width - (x + template.Width) < left)
                 {
-                    x = 26;
-                    y += height + template.Height;
+                    x = left;
+                    y += verticalGap + template.Height;
                 }
                 template.Left = x;
                 template.Top = y;
-                x += template.Width + width;
+                x += template.Width + horizontalGap;
             }
 
             if (changeTypesWidth)
@@ -566,7 +565,7 @@ namespace ObleRen.CloudChart
         }
 
         #region Form Event
-        private void NewReportForm_Resize(object sender, EventArgs e)
+        private void TemplatesForm_Resize(object sender, EventArgs e)
         {
             ResizeTemplates();
         }
@@ -606,7 +605,7 @@ namespace ObleRen.CloudChart
             // Only the favourites view needs rebuilding after a toggle.
             if (selectedPanel.Tag.ToString() == "favorite")
             {
-                needRefressFavorite = true;
+                needRefreshFavorite = true;
             }
         }
 
@@ -728,7 +727,7 @@ namespace ObleRen.CloudChart
             Name = "TemplatesForm";
             StartPosition = FormStartPosition.CenterParent;
             Text = "柱形图";
-            Resize += NewReportForm_Resize;
+            Resize += TemplatesForm_Resize;
             ResumeLayout(false);
         }
     }
