@@ -99,7 +99,7 @@ namespace ObleRen
         public bool _isFirstLogin = true;
 
         Dictionary<string, string> _customUIDict = new Dictionary<string, string>();
-        Dictionary<string, Tuple<string, string>[]> _customUIDrodownItemsDict = new Dictionary<string, Tuple<string, string>[]>();
+        Dictionary<string, Tuple<string, string>[]> _customUIDropdownItemsDict = new Dictionary<string, Tuple<string, string>[]>();
 
         public Excel.Application Application
         {
@@ -116,12 +116,11 @@ namespace ObleRen
         {
             get
             {
-                double d = 12;
-                // TryParse sets d to 0 on failure, so the initial 12 is lost and an unparsable
-                // version counts as older. "15.0" gives 15, which is 2013 or later, whatever the
-                // user's culture.
-                double.TryParse(Application.Version, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
-                return d >= 15;
+                double version;
+                // TryParse sets version to 0 on failure, so an unparsable version counts as older.
+                // "15.0" gives 15, which is 2013 or later, whatever the user's culture.
+                double.TryParse(Application.Version, NumberStyles.Float, CultureInfo.InvariantCulture, out version);
+                return version >= 15;
             }
         }
 
@@ -129,10 +128,10 @@ namespace ObleRen
         {
             get
             {
-                double d = 12;
+                double version;
                 // Same parsing as above. Version 14 and higher counts as Excel 2010 or later.
-                double.TryParse(Application.Version, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
-                return d >= 14;
+                double.TryParse(Application.Version, NumberStyles.Float, CultureInfo.InvariantCulture, out version);
+                return version >= 14;
             }
         }
 
@@ -162,7 +161,7 @@ namespace ObleRen
 
         public AddinWebConnect WebConnect
         {
-            get { return _addInStatus; }
+            get { return _webConnect; }
         }
 
         /// <summary>
@@ -189,7 +188,7 @@ namespace ObleRen
             }
         }
 
-        private static readonly AddinWebConnect _addInStatus = new AddinWebConnect();
+        private static readonly AddinWebConnect _webConnect = new AddinWebConnect();
 
         #region NetOffice base
 
@@ -202,7 +201,7 @@ namespace ObleRen
             set;
         }
 
-        public Office.IRibbonUI RibbionUi
+        public Office.IRibbonUI RibbonUi
         {
             get;
             private set;
@@ -505,15 +504,11 @@ namespace ObleRen
                 doc.LoadXml("<Report/>");
                 XmlElement root = doc.DocumentElement;
 
-                bool hasAssociation = false;
                 if (!FillDatasetRootElement(Wb, root))
                     return null;
 
-                if (!hasAssociation)
-                {
-                    XmlElement writeBacks = doc.CreateElement("WriteBacks");
-                    root.AppendChild(writeBacks);
-                }
+                XmlElement writeBacks = doc.CreateElement("WriteBacks");
+                root.AppendChild(writeBacks);
                 return doc;
             }
             finally
@@ -693,7 +688,7 @@ namespace ObleRen
                             File.Move(path, backupFile);
                             //move to backup
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             //拷贝失败，不需要backup，继续
                         }
@@ -738,7 +733,7 @@ namespace ObleRen
                     // JObject.Add throws when the key already exists, so this relies on the newly
                     // created node's extended JSON having none of the three show flags. An empty
                     // or null extended starts from an empty object.
-                    Newtonsoft.Json.Linq.JObject extended = !(cge.extended != null && cge.extended != "") ? new Newtonsoft.Json.Linq.JObject() : Newtonsoft.Json.Linq.JObject.Parse(cge.extended);
+                    Newtonsoft.Json.Linq.JObject extended = string.IsNullOrEmpty(cge.extended) ? new Newtonsoft.Json.Linq.JObject() : Newtonsoft.Json.Linq.JObject.Parse(cge.extended);
                     extended.Add("showOnPC", true);
                     extended.Add("showOnPad", true);
                     extended.Add("showOnPhone", true);
@@ -749,7 +744,7 @@ namespace ObleRen
                 }
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -865,7 +860,7 @@ namespace ObleRen
 
             }
 
-            byte[] bals = workbookBytesList.ToArray();
+            byte[] fileBytes = workbookBytesList.ToArray();
 
             // LinkSources returns a 1-based array, and index i is taken to be the same link number
             // the sheet XML writes as "[i]". A workbook linked to spreadsheetfunctions.xlam has
@@ -879,7 +874,7 @@ namespace ObleRen
                     if (path != null && path.ToLower().EndsWith("spreadsheetfunctions.xlam"))
                     {
                         //说明不需要安装，需要放到文件里面
-                        ICSharpCode.SharpZipLib.Zip.ZipInputStream zipStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(new MemoryStream(bals));
+                        ICSharpCode.SharpZipLib.Zip.ZipInputStream zipStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(new MemoryStream(fileBytes));
                         MemoryStream ms = new MemoryStream();
                         ICSharpCode.SharpZipLib.Zip.ZipOutputStream zOut = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(ms);
 
@@ -939,14 +934,14 @@ namespace ObleRen
                             }
                         }
                         zOut.Close();
-                        // bals is replaced by the rebuilt archive, so a later matching link
+                        // fileBytes is replaced by the rebuilt archive, so a later matching link
                         // rewrites the already-rewritten bytes.
-                        bals = ms.ToArray();
+                        fileBytes = ms.ToArray();
                     }
                 }
             }
 
-            return bals;
+            return fileBytes;
         }
 
         private bool CheckFormat(bool allowTemplate = false)
@@ -990,7 +985,7 @@ namespace ObleRen
             UserFolderId = "";
             UserName = "";
             _manager.Find(ActiveWorkbook).ReportId = null;
-            OnUpateUI();
+            OnUpdateUI();
             WebConnect.logout();
         }
         #endregion
@@ -998,10 +993,10 @@ namespace ObleRen
         #region IRibbonExtensibility 成员
         public void OnRibbonLoaded(Office.IRibbonUI ribbon)
         {
-            this.RibbionUi = ribbon;
+            this.RibbonUi = ribbon;
         }
 
-        public void OnChange(Office.IRibbonControl ribbon, string text)
+        public void OnChange(Office.IRibbonControl control, string text)
         {
             string path = BinPath + @"\Resource\" + text + ".xml";
             // Charts on the active sheet are reset to match the colour style before the scheme
@@ -1080,7 +1075,7 @@ namespace ObleRen
 
                 return doc.OuterXml;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 // Any failure yields an empty string, which leaves the add-in without its ribbon.
                 return string.Empty;
@@ -1100,7 +1095,7 @@ namespace ObleRen
                 }
             }
             _customUIDict.Clear();
-            _customUIDrodownItemsDict.Clear();
+            _customUIDropdownItemsDict.Clear();
             //由于有命名空间，需要 XmlNamespaceManager
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
 
@@ -1113,11 +1108,9 @@ namespace ObleRen
                 foreach (XmlElement ddEle in ddls)
                 {
                     string id = ddEle.GetAttribute("id");
-                    {
-                        ddEle.SetAttribute("getItemLabel", "OnGetItemLabel");
-                        ddEle.SetAttribute("getItemID", "OnGetItemID");
-                        ddEle.SetAttribute("getItemCount", "OnGetItemCount");
-                    }
+                    ddEle.SetAttribute("getItemLabel", "OnGetItemLabel");
+                    ddEle.SetAttribute("getItemID", "OnGetItemID");
+                    ddEle.SetAttribute("getItemCount", "OnGetItemCount");
                     List<Tuple<string, string>> labels = new List<Tuple<string, string>>();
                     foreach (XmlElement itemEle in ddEle.SelectNodes("ns:item", nsmgr))
                     {
@@ -1125,7 +1118,7 @@ namespace ObleRen
                     }
                     // Dropdown ids must be unique. A duplicate makes Add throw, and GetCustomUI
                     // then returns an empty ribbon.
-                    _customUIDrodownItemsDict.Add(id, labels.ToArray());
+                    _customUIDropdownItemsDict.Add(id, labels.ToArray());
                 }
         }
 
@@ -1217,13 +1210,13 @@ namespace ObleRen
 
         private void OpenReport()
         {
-            AddinWebConnect status = WebConnect;
+            AddinWebConnect webConnect = WebConnect;
             if (openDocDialog == null)
-                openDocDialog = new OpenDocDialog(status);
+                openDocDialog = new OpenDocDialog(webConnect);
 
             if (openDocDialog.ShowDialog() == DialogResult.OK)
             {
-                OpenReport(status, openDocDialog.selectResource.id);
+                OpenReport(webConnect, openDocDialog.selectResource.id);
             }
         }
 
@@ -1460,12 +1453,12 @@ namespace ObleRen
         /// <summary>
         /// 当Excel文件打开时，插件还是可以操作的，此时打开报表会有异常。
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="webConnect"></param>
         /// <param name="reportId"></param>
         /// <returns></returns>
-        private bool OpenReport(AddinWebConnect status, string reportId)
+        private bool OpenReport(AddinWebConnect webConnect, string reportId)
         {
-            SpreadSheetReportModuleService reportService = new SpreadSheetReportModuleService(status);
+            SpreadSheetReportModuleService reportService = new SpreadSheetReportModuleService(webConnect);
             SpreadSheetReport report = reportService.getSpreadSheetReport(reportId);
             byte[] bs = Convert.FromBase64String(report.template);
             string shortFile;
@@ -1522,10 +1515,10 @@ namespace ObleRen
 
         protected void ActiveRibbonTab()
         {
-            if (RibbionUi != null)
+            if (RibbonUi != null)
             {
                 // The tab id must match the ribbon XML.
-                RibbionUi.ActivateTab("TalsarixExcelAddIn2007");
+                RibbonUi.ActivateTab("TalsarixExcelAddIn2007");
             }
         }
 
@@ -1534,18 +1527,18 @@ namespace ObleRen
             if (WebConnect.hasLogging && ActiveWorkbook != null)
             {
                 selectState.Update(Application.Selection as Excel.Range, ActiveWorkbook.ActiveSheet as Excel.Worksheet, null);
-                OnUpateUI();
+                OnUpdateUI();
             }
         }
 
         /// <summary>
-        /// RibbionUi is set only in OnRibbonLoaded, so this must not run before the ribbon has
+        /// RibbonUi is set only in OnRibbonLoaded, so this must not run before the ribbon has
         /// loaded.
         /// </summary>
-        public virtual void OnUpateUI()
+        public virtual void OnUpdateUI()
         {
             //通知Excel重新获取Lable text和Enabled，具体实现，点击式的会在鼠标移动上面时候处理
-            RibbionUi.Invalidate();
+            RibbonUi.Invalidate();
         }
 
         /// <summary>

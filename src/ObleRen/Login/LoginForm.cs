@@ -74,8 +74,8 @@ namespace ObleRen.Login
                 conn.hasLogging = true;
                 addin.UpdateCatalogElementCache();
                 TimerThread.StartKeepOnline(conn);
-                if (addin.RibbionUi != null)
-                    addin.OnUpateUI();
+                if (addin.RibbonUi != null)
+                    addin.OnUpdateUI();
                 DialogResult = DialogResult.OK;
                 if (Visible && !Modal)
                     Close();
